@@ -1,0 +1,7 @@
+namespace AltaZa.Crypto.Operation
+{
+	internal interface IDecryptor
+	{
+		bool DecryptSuccessful ();
+	}
+}

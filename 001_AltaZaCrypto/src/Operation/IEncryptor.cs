@@ -1,0 +1,5 @@
+namespace AltaZa.Crypto.Operation {
+	internal interface IEncryptor {
+		void Encrypt ();
+	}
+}
