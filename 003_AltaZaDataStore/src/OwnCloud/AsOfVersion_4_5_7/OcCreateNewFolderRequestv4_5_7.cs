@@ -1,5 +1,4 @@
 using AltaZa.Util.Web;
-using AltaZa.Util.Xml;
 using System;
 using System.Net;
 using System.Text;

@@ -19,9 +19,9 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             BaseUrl = baseUrl;
 
             var fileOrFolderPath = new OcFileOrFolderId(fileOrFolderId).Path;
-            // The path must end in a name, because the body sends the parent folder and that last
-            // segment separately.
-            OcPathUtil.ValidatePath(fileOrFolderPath, requireFileOrFolderName: true);
+            // Only the characters are checked: items shared with the user lie in the reserved
+            // "Shared" folder and can be deleted there.
+            OcPathUtil.ValidatePath(fileOrFolderPath, excludeReservedKeyword: true);
             FileOrFolderPath = fileOrFolderPath;
         }
 

@@ -16,7 +16,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7 {
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(ConstructLogoutReqUrl());
             req.Method = "GET";
             req.CookieContainer = Cookie;
-            new HttpExceptionConverter(req).GetResponse();
+            new HttpExceptionConverter(req).GetResponse().Close();
         }
 
         string RetrieveHtmlFromResponse(WebResponse response) {

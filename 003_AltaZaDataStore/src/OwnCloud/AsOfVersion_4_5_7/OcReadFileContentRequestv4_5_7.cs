@@ -17,7 +17,9 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             BaseUrl = baseUrl;
 
             var filePath = new OcFileOrFolderId(fileId).Path;
-            OcPathUtil.ValidatePath(filePath, requireFileOrFolderName: true);
+            // Items shared with the user lie in the reserved "Shared" folder, so that name is
+            // allowed here.
+            OcPathUtil.ValidatePath(filePath, excludeReservedKeyword: true);
             FilePath = filePath;
         }
 

@@ -20,10 +20,10 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             Cookie = cookie;
             BaseUrl = baseUrl;
             
-            // The folder id is decoded to a path and must name a folder, so a file id is rejected
-            // before any request is made.
+            // The folder id is decoded to a path whose characters are checked before any request
+            // is made; the reserved "Shared" folder may be listed.
             var folderPath = new OcFileOrFolderId(folderId).Path;
-            OcPathUtil.ValidatePath(folderPath, destinationMustBeFolder: true);
+            OcPathUtil.ValidatePath(folderPath, excludeReservedKeyword: true);
             FolderPath = folderPath;
         }
 

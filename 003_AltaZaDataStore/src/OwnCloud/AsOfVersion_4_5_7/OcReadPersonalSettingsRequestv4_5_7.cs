@@ -1,4 +1,3 @@
-using AltaZa.Util.Xml;
 using System.Net;
 using System.Text.RegularExpressions;
 

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7;
-using AltaZa.Util.Xml;
 using System.Net;
 
 namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6

@@ -157,7 +157,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
       public void EnableFileOrFolderSharing(
          string fileOrFolderId, 
          SharingPartyInfo sharedWithParty,
-         SharingPermission permission = null
+         SharingPermission permission
          )
       {
          Authenticator.ThrowExceptionWhenNotLoggedIn();
@@ -183,7 +183,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
       public void ChangeFileOrFolderSharingPermission(
          string fileOrFolderId, 
          SharingPartyInfo sharedWithParty,
-         SharingPermission permission = null)
+         SharingPermission permission)
       {
          Authenticator.ThrowExceptionWhenNotLoggedIn();
 
@@ -265,6 +265,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
       {
          DataStoreMethod.CreateNewFile, 
          DataStoreMethod.OpenFileForReading,
+         DataStoreMethod.GetStorageSpace,
          
          DataStoreMethod.CreateNewFolder,
          DataStoreMethod.ReadRootFolderContent,
