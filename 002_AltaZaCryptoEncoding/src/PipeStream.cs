@@ -81,7 +81,7 @@ namespace AltaZa.Crypto.Encoding
 
         /// <summary>
         /// Returns 0 only after the writer ends the stream and all data is read; that read marks
-        /// the pipe done and releases the closing thread.
+        /// the pipe done and releases the closing thread, and every later read returns 0 too.
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
@@ -90,6 +90,11 @@ namespace AltaZa.Crypto.Encoding
             {
                 lock(_locker)
                 {
+                    if(_readTerminated)
+                    {
+                        return 0;
+                    }
+
                     int readSize = SafeRead(buffer, offset, count);
                     
                     if(readSize != 0)

@@ -25,6 +25,90 @@ namespace AltaZa.Crypto.Encoding
 
         #endregion constructor
 
+        #region public methods
+
+        /// <summary>
+        /// True only when the element at path 0/0 is the SignedAndEnvelopedData OID; false, never
+        /// an exception, for anything else.
+        /// </summary>
+        public static bool IsPkcs7Encoding(Stream ciphertext)
+        {
+            try
+            {
+                RetrieveTopLevelOid listener = new RetrieveTopLevelOid();
+                Decode(ciphertext, listener, listener.DoneSignal);
+                return listener.Element is Asn1Oid &&
+                       listener.Element.ToString() == Pkcs7Oid.SignedAndEnvelopedData.ToString();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads the key encrypted for SpecifiedRecipientX509Cert, the content algorithm, IV and
+        /// encrypted content, and each sender certificate with its signature, one decoding pass
+        /// each. The streams set here do not depend on ciphertext.
+        /// </summary>
+        public void Load(Stream ciphertext)
+        {
+            List<X509CertAndSignature> certAndSignatures = new List<X509CertAndSignature>();
+            ExecuteMethods(
+                () =>
+                {
+                    RetrieveTargetedValueFromRecipientInfosSection recipient =
+                        new RetrieveTargetedValueFromRecipientInfosSection(SpecifiedRecipientX509Cert);
+                    Decode(ciphertext, recipient, recipient.DoneSignal);
+                    recipient.ThrowExceptionIfErrorOccurred();
+                    PubKeyEncryptedRandomKey = recipient.PubKeyEncryptedRandomKey;
+                },
+                () =>
+                {
+                    RetrieveTargetedValueFromEncryptedContentInfoSection content =
+                        new RetrieveTargetedValueFromEncryptedContentInfoSection();
+                    Decode(ciphertext, content, content.DoneSignal);
+                    content.ThrowExceptionIfErrorOccurred();
+                    EncryptionAlgorithmOid = content.EncryptionAlgorithmOid;
+                    Iv = content.Iv;
+                    RandomKeyEncryptedPlaintext = content.RandomKeyEncryptedPlaintext;
+                },
+                () =>
+                {
+                    RetrieveTargetedValueFromSignerCertInfosSection certs =
+                        new RetrieveTargetedValueFromSignerCertInfosSection(certAndSignatures);
+                    Decode(ciphertext, certs, certs.DoneSignal);
+                    certs.ThrowExceptionIfErrorOccurred();
+                },
+                () =>
+                {
+                    RetrieveTargetedValueFromSignerInfosSection signers =
+                        new RetrieveTargetedValueFromSignerInfosSection(certAndSignatures);
+                    Decode(ciphertext, signers, signers.DoneSignal);
+                    signers.ThrowExceptionIfErrorOccurred();
+                    RetrievedSenderX509CertAndCorrespondingSignature =
+                        ToSenderX509CertAndCorrespondingSignature(certAndSignatures);
+                });
+        }
+
+        /// <summary>
+        /// Each certificate of the certificates set, in order, made by the ToX509Cert hook.
+        /// </summary>
+        public IEnumerable<X509Certificate> RetrieveAllSenderX509Cert(Stream ciphertext)
+        {
+            List<X509CertAndSignature> certAndSignatures = new List<X509CertAndSignature>();
+            RetrieveTargetedValueFromSignerCertInfosSection certs =
+                new RetrieveTargetedValueFromSignerCertInfosSection(certAndSignatures);
+            Decode(ciphertext, certs, certs.DoneSignal);
+            certs.ThrowExceptionIfErrorOccurred();
+
+            BerEncoder encoder = new BerEncoder();
+            return certAndSignatures.Select(c => ToX509Cert(new MemoryStream(encoder.Encode(c.X509Cert.ToArray()))))
+                .ToList();
+        }
+
+        #endregion public methods
+
         #region public properties
 
         public Stream Iv { get; private set; }
@@ -52,6 +136,17 @@ namespace AltaZa.Crypto.Encoding
         #endregion private properties
 
         #region helper functions
+
+        /// <summary>
+        /// One decoding pass over the whole of ciphertext; the decoder calls the listener on this
+        /// thread, so the listener is done when Decode returns.
+        /// </summary>
+        private static void Decode(Stream ciphertext, IAsn1DecodeListener listener, AutoResetEvent doneSignal)
+        {
+            ciphertext.Seek(0, SeekOrigin.Begin);
+            new BerDecoder().Decode(ciphertext, listener);
+            doneSignal.WaitOne();
+        }
 
         /// <summary>
         /// Runs the actions in order; the first exception stops the rest and propagates unchanged.

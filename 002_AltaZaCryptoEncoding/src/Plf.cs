@@ -255,7 +255,7 @@ public abstract class Plf {
       // Every mode other than Synchronous falls through here; ValidateEnum earlier restricts mode
       // to defined PlfMode values.
       default:  // PlfMode.Asynchronous
-        return new AsyncPlfWriter(plf);        
+        return new AsyncPlfReader(plf);        
     }
   }
 
