@@ -403,7 +403,7 @@ namespace SodaBox
                 from.CryptoProviderName = cryptoProviderName;
                 from.Recipient = new CryptoParticipant(recipientKeyStream, pfxPassword, cryptoProviderName);
 
-                if (from.CryptoEncoding == CryptoEncoding.PLF)
+                if (from.CryptoEncoding == CryptoEncoding.Plf)
                 {
                     FromPlfCryptoEncoding fromPlf = from as FromPlfCryptoEncoding;
                     fromPlf.VerifySignatureIfAvailable = verifySignature;

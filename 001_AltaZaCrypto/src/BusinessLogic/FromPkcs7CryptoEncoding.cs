@@ -26,8 +26,8 @@ namespace AltaZa.Crypto.BusinessLogic
             reader.SpecifiedRecipientX509Cert = Recipient.X509Certificate;
             reader.Load(ciphertext);
 
-            SymmetricAlgorithmId encrAlgoId = reader.EncryptionAlgorithmOid.Equals(Pkcs7OidString.DesEde3Cbc) ? SymmetricAlgorithmId.TripleDes192Bit : SymmetricAlgorithmId.Aes_128_256Bit;
-            CryptoContainer contCrypto = new CryptoContainer(CryptoProviderName, encrAlgoId, new SymmetricEngineSpec(encrAlgoId, SymmetricCipherMode.Cbc, System.Security.Cryptography.PaddingMode.PKCS7), new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.PKCS1_PADDING), DigestId.SHA1, SignatureId.NONEwithRSA);
+            SymmetricAlgorithmId encrAlgoId = reader.EncryptionAlgorithmOid.Equals(Pkcs7OidString.DesEde3Cbc) ? SymmetricAlgorithmId.DESede : SymmetricAlgorithmId.AES;
+            CryptoContainer contCrypto = new CryptoContainer(CryptoProviderName, encrAlgoId, new SymmetricEngineSpec(encrAlgoId, SymmetricCipherMode.CBC, System.Security.Cryptography.PaddingMode.PKCS7), new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.PKCS1_PADDING), DigestId.SHA1, SignatureId.SHA1withRSA);
             IDecryptor retriever = new Pkcs7SingleRecipientDecryptor
             {
                 SenderPubKeyAndSignatureList = reader.RetrievedSenderX509CertAndCorrespondingSignature.Select(c => new SenderPubKeyAndSignature { PubKey = PfxOrX509ContentRetrieval.GetX509Content(CryptoProviderName, c.X509Cert).PubKey, Signature = c.Signature }).ToArray(),

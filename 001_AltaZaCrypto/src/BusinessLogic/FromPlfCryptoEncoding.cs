@@ -98,14 +98,14 @@ namespace AltaZa.Crypto.BusinessLogic
             ValidateNotNull(input);
             
             Plf reader = Plf.GetReader(input);
-            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.X509PublicKeyLength)).HeaderValue;
+            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
 
             if(sigLength < 1)
             {
                 return new X509Certificate[]{};
             }
 
-            PlfData x509 = reader.Read(PlfData.GetReadCompleteData(PlfParam.X509PublicKeyCert));
+            PlfData x509 = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCert));
             return new X509Certificate[]{
                 PfxOrX509ContentRetrieval.GetX509Content(CryptoProviderName, new MemoryStream(x509.ContentValue)).X509Cert
             };
@@ -116,14 +116,14 @@ namespace AltaZa.Crypto.BusinessLogic
             ValidateNotNull(input);
 
             Plf reader = Plf.GetReader(input);
-            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.X509PublicKeyLength)).HeaderValue;
+            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
 
             if (sigLength < 1)
             {
                 return false;
             }
 
-            PlfData x509 = reader.Read(PlfData.GetReadCompleteData(PlfParam.X509PublicKeyCert));
+            PlfData x509 = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCert));
             output.Write(x509.ContentValue, 0, x509.ContentValue.Length);
             return true;
         }
@@ -181,7 +181,7 @@ namespace AltaZa.Crypto.BusinessLogic
                 return false;
             }
 
-            return reader.Read(PlfData.GetReadCompleteData(PlfParam.HeaderSignatureLength)).HeaderValue > 0;
+            return reader.Read(PlfData.GetReadCompleteData(PlfParam.SGNCount)).HeaderValue > 0;
         }
 
         private IDecryptor GetDecryptor(bool verifySignature)
@@ -230,7 +230,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class IvReader : PlfEncoderToCryptoStream
         {
             public IvReader(Plf reader)
-                : base(reader, PlfParam.IvLength, PlfParam.Iv)
+                : base(reader, PlfParam.EncAlgoParamLen, PlfParam.EncAlgoParam)
             {
             }
         }
@@ -238,7 +238,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedContentReader : PlfEncoderToCryptoStream
         {
             public EncryptedContentReader(Plf reader)
-                : base(reader, PlfParam.EncryptedContentLength, PlfParam.EncryptedContent)
+                : base(reader, PlfParam.EncContentDataLen, PlfParam.EncContentData)
             {
             }
         }
@@ -246,7 +246,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedHashReader : PlfEncoderToCryptoStream
         {
             public EncryptedHashReader(Plf reader)
-                : base(reader, PlfParam.EncryptedHashLength, PlfParam.EncryptedHash)
+                : base(reader, PlfParam.EncContentDataHashLen, PlfParam.EncContentDataHash)
             {
             }
         }
@@ -254,7 +254,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedKeyReader : PlfEncoderToCryptoStream
         {
             public EncryptedKeyReader(Plf reader)
-                : base(reader, PlfParam.EncryptedKeyLength, PlfParam.EncryptedKey)
+                : base(reader, PlfParam.EncCEKLen, PlfParam.EncCEK)
             {
             }
         }
@@ -262,7 +262,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class SignatureReader : PlfEncoderToCryptoStream
         {
             public SignatureReader(Plf reader)
-                : base(reader, PlfParam.SignatureLength, PlfParam.Signature)
+                : base(reader, PlfParam.SGNDataLen, PlfParam.SGNData)
             {
             }
         }
@@ -270,7 +270,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedContentAlgoReader : PlfEncoderToCryptoStream
         {
             public EncryptedContentAlgoReader(Plf reader)
-                : base(reader, PlfParam.EncryptedContentAlgoLength, PlfParam.EncryptedContentAlgo)
+                : base(reader, PlfParam.ContentEncAlgoIdLen, PlfParam.ContentEncAlgoId)
             {
             }
         }
@@ -278,7 +278,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedHashAlgoReader : PlfEncoderToCryptoStream
         {
             public EncryptedHashAlgoReader(Plf reader)
-                : base(reader, PlfParam.EncryptedHashAlgoLength, PlfParam.EncryptedHashAlgo)
+                : base(reader, PlfParam.HashAlgoIdLen, PlfParam.HashAlgoId)
             {
             }
         }
@@ -286,7 +286,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class EncryptedKeyAlgoReader : PlfEncoderToCryptoStream
         {
             public EncryptedKeyAlgoReader(Plf reader)
-                : base(reader, PlfParam.EncryptedKeyAlgoLength, PlfParam.EncryptedKeyAlgo)
+                : base(reader, PlfParam.CEKEncAlgoIdLen, PlfParam.CEKEncAlgoId)
             {
             }
         }
@@ -294,7 +294,7 @@ namespace AltaZa.Crypto.BusinessLogic
         private sealed class SignatureAlgoReader : PlfEncoderToCryptoStream
         {
             public SignatureAlgoReader(Plf reader)
-                : base(reader, PlfParam.SignatureAlgoLength, PlfParam.SignatureAlgo)
+                : base(reader, PlfParam.SGNAlgoIdLen, PlfParam.SGNAlgoId)
             {
             }
         }

@@ -19,18 +19,18 @@ namespace AltaZa.Crypto.BusinessLogic
 
 		public SymmetricEngineSpec SymmetricEngineSpec { get; set; }
 
-		public AsymmetricEngineSpec AsymmetricEngineSpec { get { return new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.OaepSha); } }
+		public AsymmetricEngineSpec AsymmetricEngineSpec { get { return new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.PKCS1_PADDING); } }
 
-		public DigestId DigestAlgorithm { get { return DigestId.Sha1; } }
+		public DigestId DigestAlgorithm { get { return DigestId.SHA1; } }
 
-		public SignatureId SignatureAlgorithm { get { return SignatureId.Sha1WithRSA; } }
+		public SignatureId SignatureAlgorithm { get { return SignatureId.SHA1withRSA; } }
 
 		public ToPkcs7CryptoEncoding()
 		{
 			CryptoProviderName = Provider.Xiao.ToString();
 			Sender = new CryptoParticipant();
 			Recipient = new CryptoParticipant();
-			SymmetricEngineSpec = new SymmetricEngineSpec(SymmetricAlgorithmId.TripleDes, SymmetricCipherMode.CBC, PaddingMode.PKCS7);
+			SymmetricEngineSpec = new SymmetricEngineSpec(SymmetricAlgorithmId.DESede, SymmetricCipherMode.CBC, PaddingMode.PKCS7);
 		}
 
 		public void Encrypt(Stream input, Stream output)
@@ -41,7 +41,7 @@ namespace AltaZa.Crypto.BusinessLogic
 			{
 				SenderX509Cert = Sender.X509Certificate,
 				RecipientX509Cert = Recipient.X509Certificate,
-				EncryptionAlgorithmOid = (SymmetricEngineSpec.SymmetricAlgorithmId == SymmetricAlgorithmId.TripleDes ? Pkcs7OidString.DesEde3Cbc : Pkcs7OidString.AesCbc)
+				EncryptionAlgorithmOid = (SymmetricEngineSpec.SymmetricAlgorithmId == SymmetricAlgorithmId.DESede ? Pkcs7OidString.DesEde3Cbc : Pkcs7OidString.AesCbc)
 			};
 
 			var container = new CryptoContainer(CryptoProviderName,
@@ -67,8 +67,8 @@ namespace AltaZa.Crypto.BusinessLogic
 				SecretKeyFactory = container.SymmetricKeyFactoryCrypto
 			};
 
-			writer.WriteTo(output);
 			encryptor.Encrypt();
+			writer.WriteTo(output);
 		}
 
 		private void ValidateCryptoParticipant()

@@ -13,7 +13,7 @@ namespace AltaZa.Crypto.BusinessLogic
 
 		public bool IncludeSignerCert { get; set; }
 
-		public CryptoEncoding CryptoEncoding { get { return CryptoEncoding.PlainLinkFormat; } }
+		public CryptoEncoding CryptoEncoding { get { return CryptoEncoding.Plf; } }
 
 		public string CryptoProviderName { get; set; }
 
@@ -34,10 +34,10 @@ namespace AltaZa.Crypto.BusinessLogic
 			IncludeSignature = true;
 			IncludeSignerCert = true;
 			CryptoProviderName = Provider.Xiao.ToString();
-			SymmetricEngineSpec = new SymmetricEngineSpec(SymmetricAlgorithmId.Aes128, SymmetricCipherMode.CBC, PaddingMode.PKCS7);
-			AsymmetricEngineSpec = new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.OaepSha);
-			DigestAlgorithm = DigestId.Sha1;
-			SignatureAlgorithm = SignatureId.Sha1WithRSA;
+			SymmetricEngineSpec = new SymmetricEngineSpec(SymmetricAlgorithmId.AES, SymmetricCipherMode.CBC, PaddingMode.PKCS7);
+			AsymmetricEngineSpec = new AsymmetricEngineSpec(AsymmetricAlgorithmId.RSA, AsymmetricPaddingMode.PKCS1_PADDING);
+			DigestAlgorithm = DigestId.SHA1;
+			SignatureAlgorithm = SignatureId.SHA1withRSA;
 			Sender = new CryptoParticipant();
 			Recipient = new CryptoParticipant();
 		}
@@ -113,23 +113,23 @@ namespace AltaZa.Crypto.BusinessLogic
 
 		private Plf InitMainWriter(Stream output)
 		{
-			var plfWriter = Plf.GetWriter(output, PlfMagicNumber.PlfVer1);
-			plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.ContentType, 1));
+			var plfWriter = Plf.GetWriter(output, PlfMagicNumber.SL);
+			plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.EncCEKCount, 1));
 			if (IncludeSignature)
 			{
-				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.HasSignature, 1));
+				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SGNCount, 1));
 			}
 			else
 			{
-				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.HasSignature, 0));
+				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SGNCount, 0));
 			}
 			if (IncludeSignerCert)
 			{
-				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SignerCertificate, 1));
+				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SignerCertCount, 1));
 			}
 			else
 			{
-				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SignerCertificate, 0));
+				plfWriter.Write(PlfData.GetWriteHeaderData(PlfParam.SignerCertCount, 0));
 			}
 			return plfWriter;
 		}
@@ -157,7 +157,7 @@ namespace AltaZa.Crypto.BusinessLogic
 		{
 			if (IncludeSignerCert)
 			{
-				writer.Write(PlfData.GetWriteCompleteContentData(PlfParam.SignerX509DerEncodedCertificate,
+				writer.Write(PlfData.GetWriteCompleteContentData(PlfParam.SignerCert,
 																 Sender.X509Certificate.GetRawCertData()));
 			}
 		}
@@ -165,26 +165,26 @@ namespace AltaZa.Crypto.BusinessLogic
 		private sealed class IvWriter : PlfCryptoToEncoderStream
 		{
 			public IvWriter(Plf writer, byte[] contentEncryptionAlgoId)
-				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.ContentEncryptionAlgo, contentEncryptionAlgoId) }, PlfParam.ContentEncryptionIV) { }
+				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.ContentEncAlgoId, contentEncryptionAlgoId) }, PlfParam.EncAlgoParam) { }
 		}
 
 		private sealed class EncryptedContentWriter : PlfCryptoToEncoderStream
 		{
-			public EncryptedContentWriter(Plf writer) : base(writer, new MetadataAndData[0], PlfParam.EncryptedContent) { }
+			public EncryptedContentWriter(Plf writer) : base(writer, new MetadataAndData[0], PlfParam.EncContentData) { }
 		}
 
 		private sealed class EncryptedHashWriter : PlfCryptoToEncoderStream
 		{
 			public EncryptedHashWriter(Plf writer, byte[] hashAlgoId)
-				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.HashEncryptionAlgo, hashAlgoId) }, PlfParam.EncryptedHashResult) { }
+				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.HashAlgoId, hashAlgoId) }, PlfParam.EncContentDataHash) { }
 		}
 
 		private sealed class EncryptedKeyWriter : PlfCryptoToEncoderStream
 		{
 			public EncryptedKeyWriter(Plf writer, byte[] keyAlgoId, byte[] keyAlgoParam)
-				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.KeyEncryptionAlgo, keyAlgoId),
-													   new MetadataAndData(PlfParam.KeyEncryptionAlgoParameters, keyAlgoParam) },
-					   PlfParam.EncryptedKey)
+				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.CEKEncAlgoId, keyAlgoId),
+													   new MetadataAndData(PlfParam.CEKEncAlgoParam, keyAlgoParam) },
+					   PlfParam.EncCEK)
 			{
 			}
 		}
@@ -192,8 +192,8 @@ namespace AltaZa.Crypto.BusinessLogic
 		private sealed class SignatureWriter : PlfCryptoToEncoderStream
 		{
 			public SignatureWriter(Plf writer, byte[] hashAlgoId)
-				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.SignatureEncryptionAlgo, hashAlgoId) },
-					   PlfParam.EncryptedSignature)
+				: base(writer, new MetadataAndData[] { new MetadataAndData(PlfParam.SGNAlgoId, hashAlgoId) },
+					   PlfParam.SGNData)
 			{
 			}
 		}
