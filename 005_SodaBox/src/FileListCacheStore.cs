@@ -6,11 +6,10 @@ using System.IO;
 
 using System.Windows;
 using Application = System.Windows.Forms.Application;
-using Operations = Norlera.AppUtil.Operations;
+using Operations = SodaBox.Operations;
 
 using AltaZa.DataStore;
 using AltaZa.DataStore.OwnCloud;
-using Norlera.AppConstant;
 
 using System.Runtime.InteropServices;
 using System.Linq;

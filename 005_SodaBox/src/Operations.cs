@@ -471,7 +471,8 @@ namespace SodaBox
                 {
                     throw new Exception("Invalid password or certificate");
                 }
-                else if (ex.Message.Contains("Bad Data.") || ex.Message.Contains("unknown block type"))
+                else if (ex.Message.Contains("Bad Data.") || ex.Message.Contains("unknown block type") ||
+                         ex.Message.Contains("block incorrect") || ex.Message.Contains("input too large for RSA cipher"))
                 {
                     throw new Exception("Incorrect recipient pfx is used.");
                 }
