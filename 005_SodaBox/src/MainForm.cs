@@ -83,9 +83,19 @@ namespace SodaBox
             return button;
         }
 
+        /// <summary>
+        /// Logs out; a failed logout is only written to the error log.
+        /// </summary>
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            _authenticator.Dispose();
+            try
+            {
+                _authenticator.Dispose();
+            }
+            catch (Exception ex)
+            {
+                _operations.WriteToErrorLog(ex.ToString());
+            }
             base.OnFormClosed(e);
         }
 
