@@ -507,7 +507,7 @@ namespace SodaBox {
             }
             // A ".plf" file keeps the inner extension as well, so "scan.b.plf" becomes
             // "scan-(1).b.plf".
-            if (extension.Equals(".plf", StringComparison.InvariantCultureIgnoreCase)) {
+            if (extension.Equals(".plf", StringComparison.InvariantCultureIgnoreCase) && fileName.LastIndexOf('.') > 0) {
                 plfString = fileName.Substring(fileName.LastIndexOf('.'));
                 fileName = fileName.Substring(0, fileName.LastIndexOf('.'));
             }

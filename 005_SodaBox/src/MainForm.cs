@@ -42,7 +42,6 @@ namespace SodaBox
 
             // The same data folder as Operations, which keeps the error log there.
             string dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SodaBox");
-            Directory.CreateDirectory(dataPath);
             _fileListCacheStore = new FileListCacheStore(dataPath);
             _cacheFileName = username + ".cache";
 
@@ -126,7 +125,7 @@ namespace SodaBox
             }
             catch (Exception ex)
             {
-                ShowError(ex.Message, ex);
+                ShowError(ex);
             }
         }
 
@@ -163,7 +162,7 @@ namespace SodaBox
             }
             catch (Exception ex)
             {
-                ShowError(ex.Message, ex);
+                ShowError(ex);
             }
             FinishDownloads(report);
         }
@@ -190,7 +189,7 @@ namespace SodaBox
             }
             catch (Exception ex)
             {
-                ShowError(ex.Message, ex);
+                ShowError(ex);
             }
             FinishDownloads(report);
         }
@@ -217,7 +216,8 @@ namespace SodaBox
             {
                 string plainPath = _operations.renameFile(downloadedPath.Substring(0, downloadedPath.Length - extension.Length));
                 _operations.decrypt(downloadedPath, _pfxPath, _pfxPassword, null, null, null, plainPath, true, true);
-                return fileName + ": " + status;
+                // decrypt writes no plaintext when the content's hash or signature does not match.
+                return fileName + ": " + (File.Exists(plainPath) ? status : "failed - the hash or signature does not match");
             }
             catch (Exception ex)
             {
@@ -249,7 +249,7 @@ namespace SodaBox
             }
             catch (Exception ex)
             {
-                ShowError(ex.Message, ex);
+                ShowError(ex);
             }
             RefreshFileList();
         }
@@ -269,7 +269,7 @@ namespace SodaBox
                 }
                 catch (Exception ex)
                 {
-                    ShowError(ex.Message, ex);
+                    ShowError(ex);
                 }
             }
         }
@@ -288,10 +288,10 @@ namespace SodaBox
         /// <summary>
         /// Writes the error to the error log and shows the message.
         /// </summary>
-        private void ShowError(string message, Exception ex)
+        private void ShowError(Exception ex)
         {
-            _operations.WriteToErrorLog(ex == null ? message : ex.ToString());
-            MessageBox.Show(this, message, "SodaBox", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            _operations.WriteToErrorLog(ex.ToString());
+            MessageBox.Show(this, ex.Message, "SodaBox", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using AltaZa.DataStore;
@@ -24,10 +22,7 @@ namespace AltaZa.Tests
 
         public FunambolTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LoopbackPort.Free();
             _uri = new Uri("http://127.0.0.1:" + port);
             _server = new FunambolServer(port, new Dictionary<string, string> { { "alice", Password } }, 1000).Start();
         }
@@ -117,9 +112,9 @@ namespace AltaZa.Tests
                 {
                     Upload(store, "f" + i, "text/plain", new byte[1]);
                 }
-                Thread.Sleep(20);
+                Thread.Sleep(100);
                 var since = DateTime.Now;
-                Thread.Sleep(20);
+                Thread.Sleep(100);
                 Upload(store, "late.mp4", "video/mp4", new byte[1]);
                 Upload(store, "late.txt", "text/plain", new byte[1]);
 

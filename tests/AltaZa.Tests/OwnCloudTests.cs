@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AltaZa.DataStore;
 using AltaZa.DataStore.OwnCloud;
@@ -21,10 +19,7 @@ namespace AltaZa.Tests
 
         private static OwnCloudServer StartServer(string version, out string url)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LoopbackPort.Free();
             var server = new OwnCloudServer(port, version, new[] { "alice:secret:admin", "bob:secret" });
             server.Start();
             url = "http://127.0.0.1:" + port;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AltaZa.Crypto.Engine;
 using AltaZa.Crypto.Operation;
@@ -32,10 +30,7 @@ namespace AltaZa.Tests
         public SodaBoxTests()
         {
             Directory.CreateDirectory(_folder);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LoopbackPort.Free();
             _server = new OwnCloudServer(port, "5.0.6", new[] { "alice:secret", "bob:secret" });
             _server.Start();
             string url = "http://127.0.0.1:" + port;
@@ -224,6 +219,9 @@ namespace AltaZa.Tests
                 Assert.Equal(Path.Combine(folder, "report-(1).txt.plf"), renameFile(report));
                 File.WriteAllText(Path.Combine(folder, "report-(1).txt.plf"), "");
                 Assert.Equal(Path.Combine(folder, "report-(2).txt.plf"), renameFile(Path.Combine(folder, "report-(1).txt.plf")));
+                // A .plf name without an inner extension is numbered before its one extension.
+                File.WriteAllText(Path.Combine(folder, "notes.plf"), "");
+                Assert.Equal(Path.Combine(folder, "notes-(1).plf"), renameFile(Path.Combine(folder, "notes.plf")));
             }
 
             string guid = Guid.NewGuid().ToString("N");
