@@ -126,6 +126,14 @@ namespace AltaZa.Tests
                 Assert.Equal(signAndCert[1] ? new[] { "CN=Alice" } : new string[0], SignerSubjects(file));
             }
 
+            // CTR, as OidRepository names it: signed, read back, and the content section is not the plaintext.
+            var ctr = new ToPlfCryptoEncoding { SymmetricEngineSpec = new SymmetricEngineSpec("AES/CTR/None"), Sender = WithPfx(Alice), Recipient = WithCert(Bob) };
+            byte[] ctrFile = Encrypt(ctr);
+            byte[] ctrPlaintext;
+            Assert.True(Decrypt(Reader(ctrFile, Bob), ctrFile, out ctrPlaintext));
+            Assert.Equal(Plaintext, ctrPlaintext);
+            Assert.DoesNotContain(BitConverter.ToString(Plaintext, 0, 32), BitConverter.ToString(ctrFile));
+
             byte[] signed = Encrypt(new ToPlfCryptoEncoding { Sender = WithPfx(Alice), Recipient = WithCert(Bob) });
             // A content byte altered: the decrypted hash no longer matches.
             byte[] altered = WithByteFlipped(signed, signed.Length / 2);

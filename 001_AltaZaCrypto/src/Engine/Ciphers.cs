@@ -125,7 +125,8 @@ namespace AltaZa.Crypto.Engine
 
         private string CipherName()
         {
-            return _spec.SymmetricAlgorithmId + "/" + _spec.CipherMode + "/" + _spec.Padding + "PADDING";
+            string padding = _spec.Padding == System.Security.Cryptography.PaddingMode.None ? "NO" : _spec.Padding.ToString();
+            return _spec.SymmetricAlgorithmId + "/" + _spec.CipherMode + "/" + padding + "PADDING";
         }
 
         private IBufferedCipher NewCipher()

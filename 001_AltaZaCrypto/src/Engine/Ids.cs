@@ -29,11 +29,12 @@ namespace AltaZa.Crypto.Engine
     }
 
     /// <summary>
-    /// Block cipher modes.
+    /// Block cipher modes; CTR is used with PaddingMode.None, as in "AES/CTR/None".
     /// </summary>
     public enum SymmetricCipherMode
     {
-        CBC
+        CBC,
+        CTR
     }
 
     /// <summary>
