@@ -170,6 +170,11 @@ namespace AltaZa.Tests
                 byte[] altered = WithByteFlipped(file, file.Length / 2);
                 Assert.False(Decrypt(Reader(altered, Bob), altered, out _));
             }
+
+            // The envelope names the cipher the content is encrypted with, and PKCS#7 has no
+            // identifier for CTR, so a CTR spec is refused instead of being labelled CBC.
+            var ctr = new ToPkcs7CryptoEncoding { SymmetricEngineSpec = new SymmetricEngineSpec("AES/CTR/None"), Sender = WithPfx(Alice), Recipient = WithCert(Bob) };
+            Assert.ThrowsAny<Exception>(() => Encrypt(ctr));
         }
 
         [Fact]

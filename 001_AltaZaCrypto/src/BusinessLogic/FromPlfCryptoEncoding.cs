@@ -71,7 +71,7 @@ namespace AltaZa.Crypto.BusinessLogic
             bool foundInInput = GetPubKeyFoundInInputIfAvailable(input, out pubKeyInEncryptFileOrProvidedPubKey);
             if (!foundInInput || (Sender != null && Sender.PublicKey != null))
             {
-                pubKeyInEncryptFileOrProvidedPubKey = Sender.PublicKey;
+                pubKeyInEncryptFileOrProvidedPubKey = Sender == null ? null : Sender.PublicKey;
             }
             return pubKeyInEncryptFileOrProvidedPubKey;
         }

@@ -41,7 +41,7 @@ namespace AltaZa.Crypto.BusinessLogic
 			{
 				SenderX509Cert = Sender.X509Certificate,
 				RecipientX509Cert = Recipient.X509Certificate,
-				EncryptionAlgorithmOid = (SymmetricEngineSpec.SymmetricAlgorithmId == SymmetricAlgorithmId.DESede ? Pkcs7OidString.DesEde3Cbc : Pkcs7OidString.AesCbc)
+				EncryptionAlgorithmOid = OidRepository.GetInstance().GetByFirst(SymmetricEngineSpec.ToString())
 			};
 
 			var container = new CryptoContainer(CryptoProviderName,

@@ -109,6 +109,10 @@ namespace AltaZa.Crypto.BusinessLogic
 					throw new InvalidOperationException("Signature must be included but sender's private key not provided");
 				}
 			}
+			if (IncludeSignerCert && Sender.X509Certificate == null)
+			{
+				throw new InvalidOperationException("Signer certificate must be included but sender's X509 certificate not provided");
+			}
 		}
 
 		private Plf InitMainWriter(Stream output)

@@ -15,7 +15,7 @@ namespace AltaZa.Crypto.Operation
         #region Input Validation
         private void validateNotNull()
         {
-            if (RecipientPteKey == null || SenderPubKeyAndSignatureList.Length == 0 || InitializationVector == null || EncryptedKey == null || EncryptedData == null || Plaintext == null || Symmetric == null || Asymmetric == null)
+            if (RecipientPteKey == null || SenderPubKeyAndSignatureList == null || SenderPubKeyAndSignatureList.Length == 0 || InitializationVector == null || EncryptedKey == null || EncryptedData == null || Plaintext == null || Symmetric == null || Asymmetric == null)
             {
                 throw new System.ArgumentNullException();
             }
