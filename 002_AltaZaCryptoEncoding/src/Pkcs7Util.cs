@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
 using AltaZa.Asn1;
@@ -50,6 +51,10 @@ namespace AltaZa.Crypto.Encoding
 			// requires.
 			List<Asn1Element> result = new List<Asn1Element>();
 
+			// A version 1 certificate has no [0] version field (constructed, so its markers carry
+			// no value), and its serial number and issuer stand one index lower.
+			int shift = certElements.Any(e => e.MatchPath(parentPath + "0/0") && e.Value == null) ? 0 : 1;
+
 			// begin sequence, i.e. IssuerAndSerialNo
 			result.Add(new Asn1Sequence(true));
 
@@ -60,7 +65,7 @@ namespace AltaZa.Crypto.Encoding
 				// sequences included, in decoding order. A path such as "0/0/30" also begins with
 				// "0/0/3", so keeping this prefix test relies on the tree having no sibling index
 				// of 30 or more at that level.
-				if (e.GetPathAsString().StartsWith(parentPath + "0/3"))
+				if (e.GetPathAsString().StartsWith(parentPath + "0/" + (3 - shift)))
 				{
 					result.Add(e);
 				}
@@ -71,7 +76,7 @@ namespace AltaZa.Crypto.Encoding
 			{
 				// Only the first element at exactly this path is taken; later duplicates are
 				// ignored.
-				if (e.MatchPath(parentPath + "0/1"))
+				if (e.MatchPath(parentPath + "0/" + (1 - shift)))
 				{
 					result.Add(e);
 					// we're done in here

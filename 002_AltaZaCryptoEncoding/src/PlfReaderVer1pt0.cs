@@ -64,7 +64,7 @@ namespace AltaZa.Crypto.Encoding
             // Header size is computed before the remaining headers are read but is compared only
             // after, against the stored value.
             ValidateHeaderSize(computedHeaderSize);
-            int computedFileSize = ComputeFileSize(computedHeaderSize);
+            long computedFileSize = ComputeFileSize(computedHeaderSize);
             ValidateFileSize(computedFileSize);
             // Reserved must be zero, and the counts are checked after the sizes so that a bad
             // count is reported only on an otherwise consistent file.
@@ -164,13 +164,12 @@ namespace AltaZa.Crypto.Encoding
         /// <summary>
         /// Computes the total file size.
         /// </summary>
-        int ComputeFileSize(int headerSize)
+        long ComputeFileSize(int headerSize)
         {
             // File size is the header size plus every content length header; for a 100 byte header
             // with sections of 10 and 50, it gives 160.
-            int size = headerSize;
-            // The sum is in int with no overflow check, so very large declared lengths can wrap
-            // before the comparison.
+            long size = headerSize;
+            // The sum is in long, so very large declared lengths cannot wrap before the comparison.
             foreach (InternalFileParamType type in _paramInfo.Keys)
                 if (ContributeToFileSize(type))
                     size += _paramInfo[type].Value;
@@ -182,7 +181,7 @@ namespace AltaZa.Crypto.Encoding
             return _paramInfo[type].Type == InfoType.ContentLengthHeader;
         }
 
-        void ValidateFileSize(int computedFileSize)
+        void ValidateFileSize(long computedFileSize)
         {
             int fileSize = _paramInfo[InternalFileParamType.FileSize].Value;
             if (fileSize != computedFileSize)
@@ -331,9 +330,10 @@ namespace AltaZa.Crypto.Encoding
         {
             try // Indicative of a malformed PLF file.
             {
-                // When the offset sits exactly at the section end, nothing is read and an empty
-                // array is returned; the streamed loop uses this as its end marker.
-                if (_paramInfo[contentType].Count - offsetRelativeToData == 0)
+                // When the offset sits at the section end (or past it in an empty section), nothing
+                // is read and an empty array is returned; the streamed loop uses this as its end
+                // marker.
+                if (_paramInfo[contentType].Count - offsetRelativeToData <= 0)
                     return new byte[] { };
                 int byteToRead = DetermineNoOfBytesToRead(contentType, offsetRelativeToData, count);
                 int starting = _paramInfo[contentType].Offset; // In absolute reference..

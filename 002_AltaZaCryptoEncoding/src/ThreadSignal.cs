@@ -19,7 +19,7 @@ namespace AltaZa.Crypto.Encoding
         List<Exception> _exceptionList;
         Exception[] _exception;
 
-        AutoResetEvent _waitHandle;
+        ManualResetEvent _waitHandle;
 
         volatile bool _successful;
         volatile bool _operationCompleted;
@@ -30,8 +30,9 @@ namespace AltaZa.Crypto.Encoding
         {
             _exceptionList = new List<Exception>();
             _locker = new Object();
-            // An auto reset event lets one waiter through on completion and then resets.
-            _waitHandle = new AutoResetEvent(false); // False for block when Wait on it.
+            // A manual reset event stays set on completion, so every waiter, and every later wait,
+            // gets through.
+            _waitHandle = new ManualResetEvent(false); // False for block when Wait on it.
             _successful = false;
             _operationCompleted = false;
             _abort = false;

@@ -156,6 +156,8 @@ namespace AltaZa.Tests
         private static void WaitSuccess(IThreadSignal signal)
         {
             Assert.True(signal.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)));
+            // Completion stays signalled for every later wait.
+            Assert.True(signal.AsyncWaitHandle.WaitOne(0));
             Assert.True(signal.TerminateSuccessfully, signal.Exception == null ? "" : signal.Exception[0].ToString());
         }
 
@@ -257,20 +259,7 @@ namespace AltaZa.Tests
             random.NextBytes(content);
             random.NextBytes(signature);
 
-            // The four streams are filled and closed before WriteTo, as the encryptor does.
-            var writer = new Pkcs7Writer
-            {
-                SenderX509Cert = sender,
-                RecipientX509Cert = recipient,
-                EncryptionAlgorithmOid = "1.2.840.113549.3.7"
-            };
-            Fill(writer.PubKeyEncryptedRandomKey, key);
-            Fill(writer.Iv, iv);
-            Fill(writer.RandomKeyEncryptedPlaintext, content);
-            Fill(writer.RandomKeyEncryptedSignatureOfPlaintextHashValue, signature);
-            var message = new MemoryStream();
-            writer.WriteTo(message);
-            byte[] encoded = message.ToArray();
+            byte[] encoded = WritePkcs7(sender, recipient, key, iv, content, signature);
 
             Assert.True(Pkcs7Reader.IsPkcs7Encoding(new MemoryStream(encoded)));
             var ciphertext = new MemoryStream(encoded);
@@ -293,6 +282,35 @@ namespace AltaZa.Tests
             var stranger = new Pkcs7Reader(ToCert) { SpecifiedRecipientX509Cert = sender };
             Exception e = Assert.ThrowsAny<Exception>(() => stranger.Load(new MemoryStream(encoded)));
             Assert.Equal("No matching recipient X509 issuer and serial no found", e.Message);
+
+            // A version 1 certificate has no version field: the recipient is still named by its
+            // issuer and serial number (4660), and found by them.
+            X509Certificate v1 = LoadCert("v1.cer");
+            byte[] issuer = new X509Certificate2(v1).IssuerName.RawData;
+            byte[] issuerAndSerial = new byte[] { 0x30, (byte)(issuer.Length + 4) }.Concat(issuer).Concat(new byte[] { 0x02, 0x02, 0x12, 0x34 }).ToArray();
+            encoded = WritePkcs7(sender, v1, key, iv, content, signature);
+            Assert.Contains(BitConverter.ToString(issuerAndSerial), BitConverter.ToString(encoded));
+            reader = new Pkcs7Reader(ToCert) { SpecifiedRecipientX509Cert = v1 };
+            reader.Load(new MemoryStream(encoded));
+            Assert.Equal(key, ReadAll(reader.PubKeyEncryptedRandomKey));
+        }
+
+        private static byte[] WritePkcs7(X509Certificate sender, X509Certificate recipient, byte[] key, byte[] iv, byte[] content, byte[] signature)
+        {
+            // The four streams are filled and closed before WriteTo, as the encryptor does.
+            var writer = new Pkcs7Writer
+            {
+                SenderX509Cert = sender,
+                RecipientX509Cert = recipient,
+                EncryptionAlgorithmOid = "1.2.840.113549.3.7"
+            };
+            Fill(writer.PubKeyEncryptedRandomKey, key);
+            Fill(writer.Iv, iv);
+            Fill(writer.RandomKeyEncryptedPlaintext, content);
+            Fill(writer.RandomKeyEncryptedSignatureOfPlaintextHashValue, signature);
+            var message = new MemoryStream();
+            writer.WriteTo(message);
+            return message.ToArray();
         }
 
         [Fact]
