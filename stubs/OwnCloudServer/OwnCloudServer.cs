@@ -284,7 +284,7 @@ namespace Stubs
                 crumb += "/" + part;
                 page.Append(_v4
                     ? "<div class=\"crumb\"><a href=\"/?app=files&dir=" + Uri.EscapeDataString(crumb)
-                    : "<div class=\"crumb svg\" data-dir=\"" + crumb + "\"><a href=\"/index.php/apps/files?dir=" + crumb);
+                    : "<div class=\"crumb svg\" data-dir=\"" + crumb + "\"><a href=\"/index.php/apps/files?dir=" + Uri.EscapeDataString(crumb).Replace("%2F", "/"));
                 page.Append("\">" + part + "</a></div>\n");
             }
             page.Append("<table id=\"filestable\"><tbody id=\"fileList\">\n");

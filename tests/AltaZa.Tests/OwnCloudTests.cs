@@ -97,6 +97,8 @@ namespace AltaZa.Tests
 
                     Assert.Equal(new[] { "/docs" }, folders.ReadRootFolderContent(ResourceType.Folder).Select(m => m.Name));
                     Assert.Equal(new[] { "/top.txt" }, folders.ReadRootFolderContent(ResourceType.File).Select(m => m.Name));
+                    // The server escapes a space in the folder's breadcrumb link.
+                    Assert.Empty(folders.ReadFolderContent(folders.CreateNewFolder("/my docs")));
                     var listed = folders.ReadFolderContent(folderId).Single();
                     Assert.Equal("/docs/report.txt", listed.Name);
                     Assert.Equal(fileId, listed.FileId);

@@ -37,7 +37,7 @@ namespace AltaZa.DataStore.Funambol
 			foreach (var type in ContentType)
 			{
 				HttpExceptionConverter request = GetDeleteAllFilesRequest(type.SystemContentType);
-				request.GetResponse().Close();
+				new FunambolExceptionConverter(request.GetResponse()).ThrowExceptionIfErrorOccured();
 			}
 		}
 		
@@ -71,14 +71,13 @@ namespace AltaZa.DataStore.Funambol
 		
 		private static byte[] GetDeleteFileRequestContent(string jsonNode, IEnumerable<string> fileIds)
 		{
-			// Ids are parsed as int and then widened to long, so an id that is not a number or is
-			// larger than int.MaxValue throws FormatException or OverflowException before anything
-			// is sent.
+			// Ids are parsed as long, so an id that is not a number throws FormatException before
+			// anything is sent.
 			var json = new JObject(
 				new JProperty("data",
 				              new JObject(
 				              	new JProperty(jsonNode,
-				              	              new JArray(from fileId in fileIds select new JValue((long) int.Parse(fileId)))))));
+				              	              new JArray(from fileId in fileIds select new JValue(long.Parse(fileId)))))));
 			
 			return Encoding.UTF8.GetBytes(json.ToString());
 		}
@@ -142,7 +141,7 @@ namespace AltaZa.DataStore.Funambol
 		{
 			var jsonIds = new JObject(
 				new JProperty("ids",
-				              new JArray(from fileId in fileIds select new JValue(int.Parse(fileId)))));
+				              new JArray(from fileId in fileIds select new JValue(long.Parse(fileId)))));
 
 			return "&id=" + jsonIds.ToString();
 		}
@@ -479,7 +478,7 @@ namespace AltaZa.DataStore.Funambol
 			request.Method = "POST";
 			request.Headers.Add("x-funambol-id: " + fileId);
 			request.Headers.Add("x-funambol-file-size: " + totalWriteSize);
-			request.ContentType = "application/octet-string";
+			request.ContentType = "application/octet-stream";
 			// The exact length is declared and write buffering is off, so the caller must write
 			// exactly SizeInBytes bytes, or the request fails when the stream is closed.
 			request.ContentLength = totalWriteSize;

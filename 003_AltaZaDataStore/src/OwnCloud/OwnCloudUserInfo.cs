@@ -13,7 +13,7 @@ namespace AltaZa.DataStore.OwnCloud
         public IEnumerable<string> UserGroup { get; internal set; }
         
         /// <summary>
-        /// A value of -1 means the server default quota.
+        /// A value of -1 means the server default quota, long.MaxValue an unlimited one.
         /// </summary>
         public long QuotaInBytes { get; internal set; }
 

@@ -48,11 +48,10 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             );
         }
 
-        /// <summary>
-        /// Unlike the other operations, this one sends without checking the login state first.
-        /// </summary>
         public string CreateNewFolder(string folderPath)
         {
+            Authenticator.ThrowExceptionWhenNotLoggedIn();
+
             var req = new OcCreateNewFolderRequestv4_5_7(Authenticator.Cookie, Authenticator.RequestToken, Authenticator.BaseUrl, folderPath);
             var resp = new OcCreateNewFolderResponsev4_5_7();
             req.Send(resp);

@@ -56,7 +56,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
         protected virtual OwnCloudPersonalSettings ExtractPersonalSettings(string textualResponse)
         {
             // Singleline lets the gap between the value and the placeholder span line breaks.
-            var pattern = "<input type=\"text\" name=\"email\" id=\"email\" value=\"(.*)?\".*?placeholder=\"Your email address\" />";
+            var pattern = "<input type=\"text\" name=\"email\" id=\"email\" value=\"(.*?)\".*?placeholder=\"Your email address\" />";
             var matches = Regex.Matches(textualResponse, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             var emailAddressMatch = matches[0];

@@ -1,5 +1,6 @@
 using AltaZa.Util.Web;
 using System;
+using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
 
@@ -61,11 +62,10 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             var availableMatches = matches[0];
 
             // For example, used "1.5 GB" of "10 GB" gives allocated 10 × 1073741824 = 10737418240
-            // and unallocated 10737418240 − 1610612736 = 9126805504. double.Parse follows the
-            // current culture, so a decimal separator that differs from the page's can throw or
-            // misread the number.
-            var allocated = (long)(double.Parse(availableMatches.Groups[3].Value) * this.MultiplierFromIdentifier(availableMatches.Groups[4].Value));
-            var unallocated = allocated - (long)(double.Parse(availableMatches.Groups[1].Value) * this.MultiplierFromIdentifier(availableMatches.Groups[2].Value));
+            // and unallocated 10737418240 − 1610612736 = 9126805504. The page writes a decimal
+            // point whatever the culture of this process, so the numbers are read invariantly.
+            var allocated = (long)(double.Parse(availableMatches.Groups[3].Value, CultureInfo.InvariantCulture) * this.MultiplierFromIdentifier(availableMatches.Groups[4].Value));
+            var unallocated = allocated - (long)(double.Parse(availableMatches.Groups[1].Value, CultureInfo.InvariantCulture) * this.MultiplierFromIdentifier(availableMatches.Groups[2].Value));
 
             return new StorageSpaceInfo
             {

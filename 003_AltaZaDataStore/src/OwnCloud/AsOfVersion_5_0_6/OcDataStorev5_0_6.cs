@@ -47,11 +47,10 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
                });
       }
       
-      /// <summary>
-      /// Unlike the other operations here, this one does not check the login state first.
-      /// </summary>
       public string CreateNewFolder(string folderPath)
       {
+         Authenticator.ThrowExceptionWhenNotLoggedIn();
+
          var createNewFolderRequest = new OcCreateNewFolderRequestv5_0_6(
             Authenticator.Cookie, Authenticator.RequestToken, Authenticator.BaseUrl, folderPath);
             

@@ -37,10 +37,10 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
 
             if (FolderPath == OcPathUtil.PathSeparator.ToString()) return;
 
-            // Unlike 4.5.7, the breadcrumb is compared with the unescaped folder path, so it
-            // expects the raw path in the link.
+            // Unlike 4.5.7, the breadcrumb link escapes each path element but keeps the
+            // separators, so "/a b" appears as "/a%20b".
             if (lowerCaseTextualResponse.Contains(string.Format("/index.php/apps/files?dir={0}\">{1}</a>",
-                                                                FolderPath.ToLower(),
+                                                                Uri.EscapeDataString(FolderPath).Replace("%2F", "/").ToLower(),
                                                                 OcPathUtil.ExtractFolderOrFileFromPath(FolderPath)).ToLower()))
             {
                 return;

@@ -1,4 +1,5 @@
 using AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7;
+using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
 
@@ -28,8 +29,8 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
 
             var availableMatches = matches[0];
 
-            var allocated = (long)(double.Parse(availableMatches.Groups[3].Value) * this.MultiplierFromIdentifier(availableMatches.Groups[4].Value));
-            var unallocated = allocated - (long)(double.Parse(availableMatches.Groups[1].Value) * this.MultiplierFromIdentifier(availableMatches.Groups[2].Value));
+            var allocated = (long)(double.Parse(availableMatches.Groups[3].Value, CultureInfo.InvariantCulture) * this.MultiplierFromIdentifier(availableMatches.Groups[4].Value));
+            var unallocated = allocated - (long)(double.Parse(availableMatches.Groups[1].Value, CultureInfo.InvariantCulture) * this.MultiplierFromIdentifier(availableMatches.Groups[2].Value));
 
             return new StorageSpaceInfo
             {

@@ -116,6 +116,11 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
             {
                 return -1;
             }
+            // The "none" option is the unlimited quota, which has no number or unit.
+            if(quota.Equals("none", StringComparison.OrdinalIgnoreCase))
+            {
+                return long.MaxValue;
+            }
             // Expects "<number> <unit>", so "5 GB" gives 5 * 1024^3 = 5368709120 bytes.
             var parts = quota.Split(' ');
             var quotaValue = long.Parse(parts[0]);
