@@ -216,18 +216,16 @@ namespace SodaBox {
                         }
                         // CreateNew throws if the path exists, so an existing local file is never
                         // overwritten.
-                        FileStream destinationFileStream = new FileStream(filePath, FileMode.CreateNew);
+                        using (FileStream destinationFileStream = new FileStream(filePath, FileMode.CreateNew)) {
+                            byte[] buffer = new byte[4096];
+                            int streamLength = 0;
 
-                        byte[] buffer = new byte[4096];
-                        int streamLength = 0;
-
-                        int n;
-                        while ((n = sourceStream.Read(buffer, 0, buffer.Length)) > 0) {
-                            destinationFileStream.Write(buffer, 0, n);
-                            streamLength += n;
+                            int n;
+                            while ((n = sourceStream.Read(buffer, 0, buffer.Length)) > 0) {
+                                destinationFileStream.Write(buffer, 0, n);
+                                streamLength += n;
+                            }
                         }
-
-                        destinationFileStream.Close();
                     }
 
                     // The cloud copy is deleted only after the download finished without an
@@ -341,18 +339,16 @@ namespace SodaBox {
                         if (File.Exists(filePath)) {
                             filePath = renameFile(filePath);
                         }
-                        FileStream destinationFileStream = new FileStream(filePath, FileMode.CreateNew);
+                        using (FileStream destinationFileStream = new FileStream(filePath, FileMode.CreateNew)) {
+                            byte[] buffer = new byte[4096];
+                            int streamLength = 0;
 
-                        byte[] buffer = new byte[4096];
-                        int streamLength = 0;
-
-                        int n;
-                        while ((n = sourceStream.Read(buffer, 0, buffer.Length)) > 0) {
-                            destinationFileStream.Write(buffer, 0, n);
-                            streamLength += n;
+                            int n;
+                            while ((n = sourceStream.Read(buffer, 0, buffer.Length)) > 0) {
+                                destinationFileStream.Write(buffer, 0, n);
+                                streamLength += n;
+                            }
                         }
-
-                        destinationFileStream.Close();
                     }
 
                     if (!toPreserve) {

@@ -215,9 +215,10 @@ namespace SodaBox
             try
             {
                 string plainPath = _operations.renameFile(downloadedPath.Substring(0, downloadedPath.Length - extension.Length));
-                _operations.decrypt(downloadedPath, _pfxPath, _pfxPassword, null, null, null, plainPath, true, true);
-                // decrypt writes no plaintext when the content's hash or signature does not match.
-                return fileName + ": " + (File.Exists(plainPath) ? status : "failed - the hash or signature does not match");
+                // decrypt returns false, and writes no plaintext, when the content's hash or
+                // signature does not match.
+                bool decrypted = _operations.decrypt(downloadedPath, _pfxPath, _pfxPassword, null, null, null, plainPath, true, true);
+                return fileName + ": " + (decrypted ? status : "failed - the hash or signature does not match");
             }
             catch (Exception ex)
             {

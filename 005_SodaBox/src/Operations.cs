@@ -362,16 +362,17 @@ namespace SodaBox
             }
         }
 
-        public void decryptFile(string cipherText, string recipientKey, string pfxPassword, string plainText)
+        public bool decryptFile(string cipherText, string recipientKey, string pfxPassword, string plainText)
         {
-            decrypt(cipherText, recipientKey, pfxPassword, null, null, null, plainText, false, false);
+            return decrypt(cipherText, recipientKey, pfxPassword, null, null, null, plainText, false, false);
         }
 
         /// <summary>
         /// The signer certificate files are written to the folder that holds targetFile, or to the
-        /// current directory when targetFile has no separator.
+        /// current directory when targetFile has no separator. Returns false, with no plaintext
+        /// written, when the content's hash or signature does not match.
         /// </summary>
-        public void decrypt(string cipherText, string recipientKey, string pfxPassword,
+        public bool decrypt(string cipherText, string recipientKey, string pfxPassword,
                                    string senderPfx, string senderPfxPassword,
                                    string senderCert, string targetFile, bool verifySignature, bool extractCert)
         {
@@ -394,7 +395,7 @@ namespace SodaBox
                 byte[] recipientKeyByte = File.ReadAllBytes(recipientKey);
                 recipientKeyStream = new MemoryStream(recipientKeyByte, 0, recipientKeyByte.Length, false, true);
 
-                cipherStream = new FileStream(cipherText, System.IO.FileMode.Open);
+                cipherStream = new FileStream(cipherText, System.IO.FileMode.Open, FileAccess.Read);
 
                 // GetInstance reads the header to choose the encoding, which moves the stream
                 // position; hence the rewinds before Decrypt and GetSignerCert.
@@ -454,6 +455,7 @@ namespace SodaBox
                         }
                     }
                 }
+                return decryptResult;
             }
             catch (Exception ex)
             {

@@ -108,11 +108,15 @@ namespace AltaZa.Tests
             operations.encryptFile(plain, alice + ".pfx", Password, bob + ".cer", plain + ".plf");
             string outputFolder = NewFolder("out");
             string decrypted = Path.Combine(outputFolder, "letter.txt");
-            operations.decrypt(plain + ".plf", bob + ".pfx", Password, null, null, null, decrypted, true, true);
+            Assert.True(operations.decrypt(plain + ".plf", bob + ".pfx", Password, null, null, null, decrypted, true, true));
             Assert.Equal("Dear Bob", File.ReadAllText(decrypted));
             // The signer's certificate is saved beside the plaintext, named after its CN.
             Assert.Equal(File.ReadAllBytes(alice + ".cer"), File.ReadAllBytes(Path.Combine(outputFolder, "alice.cer")));
-            operations.decryptFile(plain + ".plf", bob + ".pfx", Password, decrypted + "2");
+            // The file is only read: another reader that allows no writer does not stop it.
+            using (new FileStream(plain + ".plf", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                operations.decryptFile(plain + ".plf", bob + ".pfx", Password, decrypted + "2");
+            }
             Assert.Equal("Dear Bob", File.ReadAllText(decrypted + "2"));
 
             Assert.Equal("Invalid password or corrupted file.",
@@ -121,6 +125,15 @@ namespace AltaZa.Tests
                 Assert.Throws<Exception>(() => operations.decryptFile(plain + ".plf", carol + ".pfx", Password, decrypted)).Message);
             Assert.Equal("Invalid input file for decryption.",
                 Assert.Throws<Exception>(() => operations.decryptFile(plain, bob + ".pfx", Password, decrypted)).Message);
+
+            // A content byte altered: decrypt says so and writes no plaintext.
+            File.WriteAllText(plain, new string('x', 20000));
+            operations.encryptFile(plain, alice + ".pfx", Password, bob + ".cer", plain + ".plf");
+            byte[] altered = File.ReadAllBytes(plain + ".plf");
+            altered[altered.Length / 2] ^= 0x55;
+            File.WriteAllBytes(plain + ".plf", altered);
+            Assert.False(operations.decrypt(plain + ".plf", bob + ".pfx", Password, null, null, null, decrypted + "3", true, false));
+            Assert.False(File.Exists(decrypted + "3"));
         }
 
         [Fact]
