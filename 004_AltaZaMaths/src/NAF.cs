@@ -182,8 +182,8 @@ namespace AltaZa.Maths
             }
 
             // With length 5 and bitLength 3, one zero is prepended, giving two parts of three
-            // digits.
-            var numberOfZeroes = bitLength - (_array.Length % bitLength);
+            // digits; with length 6 none is.
+            var numberOfZeroes = (bitLength - (_array.Length % bitLength)) % bitLength;
             var newArray = new int[_array.Length + numberOfZeroes];
             Array.Copy(_array, 0, newArray, numberOfZeroes, _array.Length);
 
