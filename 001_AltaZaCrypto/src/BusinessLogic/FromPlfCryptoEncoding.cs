@@ -21,9 +21,9 @@ namespace AltaZa.Crypto.BusinessLogic
 
         private static void ValidateNotNull(params object[] objs)
         {
-            foreach (object t in objs)
+            foreach (object obj in objs)
             {
-                if (t == null)
+                if (obj == null)
                 {
                     throw new ArgumentNullException();
                 }

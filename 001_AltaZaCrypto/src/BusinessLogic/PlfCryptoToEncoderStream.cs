@@ -35,9 +35,9 @@ namespace AltaZa.Crypto.BusinessLogic
                 return;
             }
 
-            foreach (MetadataAndData z in _knownContents)
+            foreach (MetadataAndData knownContent in _knownContents)
             {
-                _writer.Write(PlfData.GetWriteCompleteContentData(z.type, z.data));
+                _writer.Write(PlfData.GetWriteCompleteContentData(knownContent.type, knownContent.data));
             }
 
             _initialised = true;
