@@ -98,9 +98,9 @@ namespace AltaZa.Crypto.BusinessLogic
             ValidateNotNull(input);
             
             Plf reader = Plf.GetReader(input);
-            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
+            int signerCertCount = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
 
-            if(sigLength < 1)
+            if(signerCertCount < 1)
             {
                 return new X509Certificate[]{};
             }
@@ -116,9 +116,9 @@ namespace AltaZa.Crypto.BusinessLogic
             ValidateNotNull(input);
 
             Plf reader = Plf.GetReader(input);
-            int sigLength = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
+            int signerCertCount = reader.Read(PlfData.GetReadCompleteData(PlfParam.SignerCertCount)).HeaderValue;
 
-            if (sigLength < 1)
+            if (signerCertCount < 1)
             {
                 return false;
             }
@@ -199,9 +199,9 @@ namespace AltaZa.Crypto.BusinessLogic
 
         private static String GetAlgo(PlfEncoderToCryptoStream data)
         {
-            byte[] c = ReadTillEndOfStream(data);
-            String spec = System.Text.Encoding.ASCII.GetString(c);
-            return OidRepository.GetInstance().GetBySecond(spec);
+            byte[] oidBytes = ReadTillEndOfStream(data);
+            String oid = System.Text.Encoding.ASCII.GetString(oidBytes);
+            return OidRepository.GetInstance().GetBySecond(oid);
         }
 
         private static byte[] ReadTillEndOfStream(Stream s)
