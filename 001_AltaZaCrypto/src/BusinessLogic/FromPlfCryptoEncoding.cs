@@ -59,7 +59,7 @@ namespace AltaZa.Crypto.BusinessLogic
                 Symmetric = cryptoContainer.SymmetricCrypto,
                 Asymmetric = cryptoContainer.AsymmetricCrypto,
                 Digest = cryptoContainer.DigestCrypto,
-                Signer = cryptoContainer.SignatureCrypto == null ? null : cryptoContainer.SignatureCrypto
+                Signer = cryptoContainer.SignatureCrypto
             };
 
             return decryptor.DecryptSuccessful();
@@ -151,7 +151,7 @@ namespace AltaZa.Crypto.BusinessLogic
                     (SymmetricAlgorithmId)Enum.Parse(typeof(SymmetricAlgorithmId), GetKeyAlgo(contentEncryptionAlgo)),
                     new SymmetricEngineSpec(contentEncryptionAlgo),
                     new AsymmetricEngineSpec(GetAlgo(new EncryptedKeyAlgoReader(reader))),
-                    (DigestId)Enum.Parse(typeof(DigestId), GetAlgo(new EncryptedHashAlgoReader((reader)))),
+                    (DigestId)Enum.Parse(typeof(DigestId), GetAlgo(new EncryptedHashAlgoReader(reader))),
                     (SignatureId)Enum.Parse(typeof(SignatureId), GetAlgo(new SignatureAlgoReader(reader)))
                     );
             }
@@ -161,7 +161,7 @@ namespace AltaZa.Crypto.BusinessLogic
                 (SymmetricAlgorithmId)Enum.Parse(typeof(SymmetricAlgorithmId), GetKeyAlgo(contentEncryptionAlgo)),
                 new SymmetricEngineSpec(contentEncryptionAlgo),
                 new AsymmetricEngineSpec(GetAlgo(new EncryptedKeyAlgoReader(reader))),
-                (DigestId)Enum.Parse(typeof(DigestId), GetAlgo(new EncryptedHashAlgoReader((reader))))
+                (DigestId)Enum.Parse(typeof(DigestId), GetAlgo(new EncryptedHashAlgoReader(reader)))
                 );
         }
 
