@@ -160,7 +160,7 @@ namespace AltaZa.Crypto.Encoding
 		}
 		public void Write(ulong value)
 		{
-			byte[] bytes = GetBytes((UInt64)value, sizeof(ulong));
+			byte[] bytes = GetBytes(value, sizeof(ulong));
 			_dataSink.Write(bytes);
 		} 
 

@@ -471,7 +471,7 @@ namespace AltaZa.Crypto.Encoding
 				// be out of bound, when writing partial data incrementally.
 				header.Value += content.Length;
 				// write data into the specified offset
-				_dataSink.Write(content, (long)_paramInfo[InternalFileParamType.FileSize].Value);
+				_dataSink.Write(content, _paramInfo[InternalFileParamType.FileSize].Value);
 			}
 		}
 
@@ -551,7 +551,7 @@ namespace AltaZa.Crypto.Encoding
 			{
 				// ReadBytes returns fewer bytes only at end of stream, so an empty array means the
 				// pipe has been closed by its writer.
-				byte[] readBuffer = reader.ReadBytes((int)_asyncReadCount);
+				byte[] readBuffer = reader.ReadBytes(_asyncReadCount);
 
 				if (readBuffer.Length == 0)
 					// no more bytes, so that's it
@@ -643,13 +643,13 @@ namespace AltaZa.Crypto.Encoding
 			switch (header.Count)
 			{
 				case 1:
-					_dataSink.Write((byte)header.Value, (long)header.Offset);
+					_dataSink.Write((byte)header.Value, header.Offset);
 					break;
 				case 2:
-					_dataSink.Write((ushort)header.Value, (long)header.Offset);
+					_dataSink.Write((ushort)header.Value, header.Offset);
 					break;
 				case 4:
-					_dataSink.Write(header.Value, (long)header.Offset);
+					_dataSink.Write(header.Value, header.Offset);
 					break;
 				default:
 					throw new CodingException();
