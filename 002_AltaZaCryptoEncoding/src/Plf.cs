@@ -156,12 +156,12 @@ public abstract class Plf {
     // before any further interpretation.
     ValidateRaw(raw);
 
-    String e = ConvertToString(raw);
+    String magicNumberName = ConvertToString(raw);
     // The magic number must spell an enum member name exactly; Enum.Parse below is only reached
     // for names that already matched, so it cannot throw for a bad name.
-    ValidateRecognizedMagicNumber(e);
+    ValidateRecognizedMagicNumber(magicNumberName);
 
-    PlfMagicNumber m = ParseEnum<PlfMagicNumber>(e);
+    PlfMagicNumber m = ParseEnum<PlfMagicNumber>(magicNumberName);
 
 
     raw = ReadVersion(dataSource);
@@ -221,8 +221,8 @@ public abstract class Plf {
     throw new UnrecognizedFileFormatException("Unrecognized file!!!");
   }
 
-  private static TEnum ParseEnum<TEnum>(String e) {
-    return (TEnum)Enum.Parse(typeof(TEnum),e);
+  private static TEnum ParseEnum<TEnum>(String name) {
+    return (TEnum)Enum.Parse(typeof(TEnum),name);
   }
 
   private static Byte[] ReadVersion(Stream dataSource) {
