@@ -263,9 +263,7 @@ public abstract class Plf {
     Stream dataSource,
     PlfFixedHeader h) {
 
-    PlfMagicNumber e = h.MagicNumber;
-
-    if (e==PlfMagicNumber.SL &&
+    if (h.MagicNumber==PlfMagicNumber.SL &&
       h.Version.Major==1 &&
       h.Version.Minor==0) {
 
@@ -355,9 +353,7 @@ public abstract class Plf {
     Stream dataSink,
     PlfFixedHeader h) {
 
-    PlfMagicNumber e = h.MagicNumber;
-
-    if (e==PlfMagicNumber.SL &&
+    if (h.MagicNumber==PlfMagicNumber.SL &&
         h.Version.Major==1 &&
         h.Version.Minor==0) {
       

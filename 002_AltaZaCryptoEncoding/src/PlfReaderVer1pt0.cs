@@ -271,11 +271,9 @@ namespace AltaZa.Crypto.Encoding
             ValidateFileParamTypeValid(data.ParamType);
             InternalFileParamType type = ParseEnum<InternalFileParamType>((int)data.ParamType);
             ValidateAvailability(type);
-            int value;
             if (IsHeader(type))
             {
-                value = HandleHeader(type);
-                return UpdateHeaderData(data, value);
+                return UpdateHeaderData(data, HandleHeader(type));
             }
             // Header requests return before these checks, so their offset and count are ignored.
             ValidateOffsetValid(type, data.Offset);
