@@ -80,11 +80,11 @@ public abstract class Plf {
     // The reader is not disposed, so the caller's stream stays open; it advances the stream
     // position by up to two bytes and nothing restores it.
     BinaryReader reader = new BinaryReader(data);
-    Byte[] raw = reader.ReadBytes(2);
+    Byte[] raw = reader.ReadBytes(_magicNumberByteCount);
 
     // An empty or one-byte stream cannot hold the signature, so it is reported as not this
     // encoding rather than throwing.
-    if (raw.Length < 2) {
+    if (raw.Length < _magicNumberByteCount) {
       return false;
     }
 
