@@ -18,10 +18,10 @@ namespace AltaZa.Asn1
         }
 
         /// <summary>
-        /// The third argument does not change the encoding: the buffer grows as needed and the
-        /// content is always written in one primitive value.
+        /// The capacity does not change the encoding: the buffer grows as needed and the content
+        /// is always written in one primitive value.
         /// </summary>
-        public Asn1StreamedBytes(Asn1Class asn1Class, int tagNumber, int n)
+        public Asn1StreamedBytes(Asn1Class asn1Class, int tagNumber, int capacity)
             : this(asn1Class, tagNumber)
         {
         }
