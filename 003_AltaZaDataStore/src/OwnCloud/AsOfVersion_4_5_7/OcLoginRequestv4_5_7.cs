@@ -22,7 +22,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
 
         public virtual void Send(IOcResponse resp)
         {
-            var resp2 = (OcLoginResponsev4_5_7)resp;
+            var response = (OcLoginResponsev4_5_7)resp;
 
             var cookie = RetrieveCookie();
             string requestToken = RetrieveRequestToken(cookie);
@@ -30,8 +30,8 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
             // stay in this order.
             InitializeUserDatabase(cookie, requestToken);
 
-            resp2.RequestToken = requestToken;
-            resp2.Cookie = cookie;
+            response.RequestToken = requestToken;
+            response.Cookie = cookie;
         }
 
         protected virtual CookieContainer RetrieveCookie()

@@ -25,7 +25,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
 
         public virtual void Send(IOcResponse resp)
         {
-            var resp2 = (OcReadFileContentResponsev4_5_7)resp;
+            var response = (OcReadFileContentResponsev4_5_7)resp;
 
             var sendDownloadReqUrl = ConstructReadFileContentReqUrl();
             
@@ -35,7 +35,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
 
             var httpExConv = new HttpExceptionConverter(req);
             var webResp = httpExConv.GetResponse();
-            resp2.ContentStream = RetrieveFileContent(webResp);
+            response.ContentStream = RetrieveFileContent(webResp);
         }
 
         protected virtual string ConstructReadFileContentReqUrl()

@@ -33,7 +33,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
 
         public virtual void Send(IOcResponse resp)
         {
-            var resp2 = (OcReadSharingFileOrFolderInfoResponsev4_5_7)resp;
+            var response = (OcReadSharingFileOrFolderInfoResponsev4_5_7)resp;
 
             var sendInfoReqUrl = ConstructReadSharingFileOrFolderInfoReqUrl();
 
@@ -51,11 +51,11 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7
 
             if (ResourceType == ResourceType.Folder)
             {
-                resp2.SharingFileOrFolderInfos = ExtractFolderSharingInfo(textualResp);
+                response.SharingFileOrFolderInfos = ExtractFolderSharingInfo(textualResp);
                 return;
             }
 
-            resp2.SharingFileOrFolderInfos = ExtractFileSharingInfo(textualResp);
+            response.SharingFileOrFolderInfos = ExtractFileSharingInfo(textualResp);
         }
 
         protected virtual string ConstructReadSharingFileOrFolderInfoReqUrl()
