@@ -60,11 +60,11 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_4_5_7 {
         protected virtual IEnumerable<SharingPartyInfo> ExtractSharingPartyInfo(string textualResponse) {
             List<SharingPartyInfo> info = new List<SharingPartyInfo>();
 
-            JObject o = JObject.Parse(textualResponse);
+            JObject jsonResponse = JObject.Parse(textualResponse);
             // Expects a JSON object whose "data" member holds entries of the form
             // {"value":{"shareType":n,"shareWith":name}}. If "data" is missing, this throws a
             // NullReferenceException.
-            var values = o["data"].Children();
+            var values = jsonResponse["data"].Children();
             foreach (var value in values) {
                 info.Add(new SharingPartyInfo {
                     SharingType = (SharingType)Enum.Parse(typeof(SharingType), ((int)value["value"]["shareType"]).ToString()),

@@ -91,13 +91,13 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
                 var quotaStr = string.Empty;
                 // If no option is marked selected, quotaStr stays empty and ToLongQuota then fails
                 // on it.
-                foreach (var q in quota.Root.Element("select").Elements())
+                foreach (var option in quota.Root.Element("select").Elements())
                 {
-                    foreach (var a in q.Attributes())
+                    foreach (var attribute in option.Attributes())
                     {
-                        if (a.Name.LocalName == "selected")
+                        if (attribute.Name.LocalName == "selected")
                         {
-                            quotaStr = (string)q.Attribute("value");
+                            quotaStr = (string)option.Attribute("value");
                         }
                     }
                 }
