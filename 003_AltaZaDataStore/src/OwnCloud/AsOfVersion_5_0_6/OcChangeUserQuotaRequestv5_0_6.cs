@@ -30,7 +30,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
             req.CookieContainer = Cookie;
             req.ContentType = "application/x-www-form-urlencoded; charset=UTF-8";
             req.Headers["requestToken"] = RequestToken;
-            WriteToggleOrCreateNewUserGroupRequestBody(req.GetRequestStream());
+            WriteChangeQuotaRequestBody(req.GetRequestStream());
             
             var httpExConv = new HttpExceptionConverter(req);
             var textualResp = RetrieveTextualResponseValueFromResponse(httpExConv.GetResponse());
@@ -42,7 +42,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
             return BaseUrl + "/index.php/settings/ajax/setquota.php";
         }
 
-        protected virtual void WriteToggleOrCreateNewUserGroupRequestBody(Stream stream)
+        protected virtual void WriteChangeQuotaRequestBody(Stream stream)
         {
             using (stream)
             {
