@@ -354,9 +354,7 @@ namespace AltaZa.DataStore.Funambol
 				
 				new FunambolExceptionConverter(responseText).ThrowExceptionIfErrorOccured();
 				
-				string id = JObject.Parse(responseText)["id"].ToString();
-				
-				return id;
+				return JObject.Parse(responseText)["id"].ToString();
 			}
 		}
 		
@@ -573,13 +571,11 @@ namespace AltaZa.DataStore.Funambol
 				
 				var json = JObject.Parse(responseText);
 				
-				var info = new StorageSpaceInfo
+				return new StorageSpaceInfo
 				{
 					AllocatedPlusUnallocatedInBytes = (long) json["data"]["quota"],
 					UnallocatedInBytes              = (long) json["data"]["free"],
 				};
-				
-				return info;
 			}
 		}
 		

@@ -30,8 +30,7 @@ namespace AltaZa.DataStore.OwnCloud
             {
                 using (var streamReader = new StreamReader(response.GetResponseStream()))
                 {
-                    var html = streamReader.ReadToEnd();
-                    return html;
+                    return streamReader.ReadToEnd();
                 }
             }
         }

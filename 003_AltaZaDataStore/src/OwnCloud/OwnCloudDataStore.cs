@@ -76,10 +76,7 @@ namespace AltaZa.DataStore.OwnCloud {
             // the restricted protocols until the finally block restores them.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
             try {
-                // The cast with "as" yields null for any other response type, and that null would
-                // then fail in ReadServerVersion.
-                var ret = new OcReadServerInfoRequest(uri).Send() as OcReadServerInfoResponse;
-                return ret;
+                return new OcReadServerInfoRequest(uri).Send();
             } finally {
                 ServicePointManager.SecurityProtocol = netDefaultSecurityProtocol;
             }

@@ -62,8 +62,7 @@ namespace AltaZa.DataStore.OwnCloud.AsOfVersion_5_0_6
             {
                 using (var streamReader = new System.IO.StreamReader(response.GetResponseStream()))
                 {
-                    var textualResponse = streamReader.ReadToEnd();
-                    return textualResponse;
+                    return streamReader.ReadToEnd();
                 }
             }
         }
