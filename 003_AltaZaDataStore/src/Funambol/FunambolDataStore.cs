@@ -998,7 +998,7 @@ namespace AltaZa.DataStore.Funambol
 				// A body with no "error" key counts as success, whatever else it contains.
 				if (json.ContainsKey("error"))
 				{
-					ErrorCode    = (string) ((JObject) json)["error"]["code"];
+					ErrorCode    = (string) json["error"]["code"];
 					ErrorMessage = json["error"].ToString();
 				}
 				else
