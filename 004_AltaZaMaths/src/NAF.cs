@@ -85,7 +85,6 @@ namespace AltaZa.Maths
 
             var one = BigInteger.ONE;
             var two = BigInteger.TWO;
-            var winSize = BigInteger.ValueOf(window);
             var twoPowWMinusOne = two.Pow(window - 1) - one;
             var twoPowW = two.Pow(window);
 
