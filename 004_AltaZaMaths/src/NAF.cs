@@ -158,8 +158,7 @@ namespace AltaZa.Maths
 
                 for (var i = _array.Length - 1; i >= 0; i--)
                 {
-                    var tmp = (int) Math.Pow(2, i);
-                    value += tmp*_array[_array.Length - 1 - i];
+                    value += (int) Math.Pow(2, i)*_array[_array.Length - 1 - i];
                 }
 
                 _cachedIntValue = value;
