@@ -90,7 +90,7 @@ namespace AltaZa.Maths
 
             // Consumes the value from its least significant bit, so digits come out low to high
             // and are reversed at the end.
-            for (var val = bigInteger; val.CompareTo(one) >= 0; val = val >> (1))
+            for (var val = bigInteger; val.CompareTo(one) >= 0; val = val >> 1)
             {
                 if (val.TestBit(0))
                 {
