@@ -6,7 +6,6 @@ using System.IO;
 
 using System.Windows;
 using Application = System.Windows.Forms.Application;
-using Operations = SodaBox.Operations;
 
 using AltaZa.DataStore;
 using AltaZa.DataStore.OwnCloud;
