@@ -231,13 +231,13 @@ namespace SodaBox {
                     // exception.
                     if (!toPreserve) {
                         folderAwareCloudStore.DeleteFileOrFolder(statusData.FileId);
-                        int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
-                        _IMList[count].Status = "Deleted";
+                        int index = _IMList.FindIndex(entry => entry.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
+                        _IMList[index].Status = "Deleted";
                     }
                     status = "success";
                 } catch (DataStoreFileNotFoundException) {
-                    int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
-                    _IMList[count].Status = "Deleted";
+                    int index = _IMList.FindIndex(entry => entry.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
+                    _IMList[index].Status = "Deleted";
                     status = "missing";
                 } catch (DataStoreIOException ex) {
                     status = "failed";
@@ -281,12 +281,12 @@ namespace SodaBox {
                         }
                     }
                 }
-                int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
-                _IMList[count].Status = "Downloaded";
+                int index = _IMList.FindIndex(entry => entry.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
+                _IMList[index].Status = "Downloaded";
                 status = "success";
             } catch (DataStoreFileNotFoundException ex) {
-                int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
-                _IMList[count].Status = "Deleted";
+                int index = _IMList.FindIndex(entry => entry.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
+                _IMList[index].Status = "Deleted";
                 status = "missing";
                 WriteToErrorLog(ex.ToString());
             } catch (DataStoreAuthorizationException ex) {
@@ -317,7 +317,7 @@ namespace SodaBox {
             // ResetSelectedListCounter before starting a new selection.
             if (_selectedFileListCounter < selectedList.Count) {
                 string fileId = selectedList[_selectedFileListCounter];
-                FileStatusData statusData = _newFileList.Find(statusdata => statusdata.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
+                FileStatusData statusData = _newFileList.Find(entry => entry.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
                 // The id is not in the new file list from the last Refresh; the counter still
                 // moves on, and status is left unchanged so the caller sees only errorMessage.
                 if (statusData == null) {
@@ -365,16 +365,16 @@ namespace SodaBox {
                         }
                         // The entry is marked Deleted in both branches, so it leaves the new file
                         // list at the next Refresh.
-                        int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
-                        _IMList[count].Status = "Deleted";
+                        int index = _IMList.FindIndex(entry => entry.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
+                        _IMList[index].Status = "Deleted";
                     } else {
-                        int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
-                        _IMList[count].Status = "Downloaded";
+                        int index = _IMList.FindIndex(entry => entry.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
+                        _IMList[index].Status = "Downloaded";
                     }
                     status = "success";
                 } catch (DataStoreFileNotFoundException ex) {
-                    int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
-                    _IMList[count].Status = "Deleted";
+                    int index = _IMList.FindIndex(entry => entry.FileId.Equals(statusData.FileId, StringComparison.InvariantCultureIgnoreCase));
+                    _IMList[index].Status = "Deleted";
                     status = "missing";
                     WriteToErrorLog(ex.ToString());
                 } catch (DataStoreAuthorizationException ex) {
@@ -407,8 +407,8 @@ namespace SodaBox {
             // store leaves that entry and the rest of the list unchanged.
             for (int i = 0; i < selectedList.Count; i++) {
                 folderAwareCloudStore.DeleteFileOrFolder(selectedList[i]);
-                int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(selectedList[i], StringComparison.InvariantCultureIgnoreCase));
-                _IMList[count].Status = "Deleted";
+                int index = _IMList.FindIndex(entry => entry.FileId.Equals(selectedList[i], StringComparison.InvariantCultureIgnoreCase));
+                _IMList[index].Status = "Deleted";
             }
 
             // Writes the new states at once so a restart does not offer the deleted files again.
@@ -423,8 +423,8 @@ namespace SodaBox {
             for (int i = 0; i < selectedList.Count; i++) {
                 string fileId = selectedList[i];
                 folderAwareCloudStore.DeleteFileOrFolder(fileId);
-                int count = _IMList.FindIndex(statusdata => statusdata.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
-                _IMList[count].Status = "Deleted";
+                int index = _IMList.FindIndex(entry => entry.FileId.Equals(fileId, StringComparison.InvariantCultureIgnoreCase));
+                _IMList[index].Status = "Deleted";
                 // The local copy is located by the name Operations.fileIdtoFileName builds from
                 // the id, not by the cloud file name.
                 string filePath = storeFolder + Path.DirectorySeparatorChar + Operations.fileIdtoFileName(fileId);
