@@ -123,10 +123,10 @@ namespace SodaBox {
             }
 
             int index;
-            IFolderAware FAcloudStore = (IFolderAware)cloudStore;
-            ISharable SLcloudStore = (ISharable)cloudStore;
+            IFolderAware folderAwareCloudStore = (IFolderAware)cloudStore;
+            ISharable sharableCloudStore = (ISharable)cloudStore;
 
-            IEnumerable<FileMetadata> cloudContent = FAcloudStore.ReadFolderContent(folderId, ResourceType.File);
+            IEnumerable<FileMetadata> cloudContent = folderAwareCloudStore.ReadFolderContent(folderId, ResourceType.File);
             string sender;
             FileStatusData entry;
 
@@ -351,15 +351,15 @@ namespace SodaBox {
                     }
 
                     if (!toPreserve) {
-                        ISharable SLcloudStore = (ISharable)cloudStore;
-                        List<SharingFileOrFolderInfo> sharingInfo = SLcloudStore.ReadSharedFileOrFolderInfo(statusData.FileId).ToList();
+                        ISharable sharableCloudStore = (ISharable)cloudStore;
+                        List<SharingFileOrFolderInfo> sharingInfo = sharableCloudStore.ReadSharedFileOrFolderInfo(statusData.FileId).ToList();
 
                         // With more than one sharing party the file is still used by others, so
                         // only this user's sharing is removed; with one party the file itself is
                         // deleted.
                         if (sharingInfo.Count > 1) {
                             SharingFileOrFolderInfo userSharingInfo = sharingInfo.Find(fileUserSharingInfo => fileUserSharingInfo.SharingPartyInfo.SharingPartyName.Equals(username, StringComparison.InvariantCultureIgnoreCase));
-                            SLcloudStore.DisableFileOrFolderSharing(statusData.FileId, userSharingInfo.SharingPartyInfo);
+                            sharableCloudStore.DisableFileOrFolderSharing(statusData.FileId, userSharingInfo.SharingPartyInfo);
                         } else {
                             folderAwareCloudStore.DeleteFileOrFolder(statusData.FileId);
                         }
