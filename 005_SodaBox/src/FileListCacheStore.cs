@@ -56,10 +56,10 @@ namespace SodaBox {
         ///<summary>
         ///Populate the in-memory list (_IMList) with content inside the cache file.
         ///</summary>
-        public void InitializeIMList(string cacheFilePath) {
+        public void InitializeIMList(string cacheFileName) {
             try {
                 // The argument is a file name inside the cache folder, not a full path.
-                _cacheFilePath = _cacheFolderPath + Path.DirectorySeparatorChar + cacheFilePath;
+                _cacheFilePath = _cacheFolderPath + Path.DirectorySeparatorChar + cacheFileName;
                 _IMList = new List<FileStatusData>();
                 if (File.Exists(_cacheFilePath)) {
                     using (StreamReader cacheReader = new StreamReader(_cacheFilePath)) {
@@ -457,18 +457,18 @@ namespace SodaBox {
         ///<summary>
         ///Refresh the with server again to make sure everything is up to date.
         ///</summary>
-        public void Resync(string cacheFilePath, DataStore cloudStore, string folderId) {
+        public void Resync(string cacheFileName, DataStore cloudStore, string folderId) {
             // Order matters: the cache must be loaded before Refresh merges the cloud listing into
             // it, and Flush then saves the merged result.
-            InitializeIMList(cacheFilePath);
+            InitializeIMList(cacheFileName);
 
             Refresh(cloudStore, folderId);
 
             Flush();
         }
 
-        public List<FileStatusData> GUIResync(string cacheFilePath, DataStore cloudStore, string folderId) {
-            InitializeIMList(cacheFilePath);
+        public List<FileStatusData> GUIResync(string cacheFileName, DataStore cloudStore, string folderId) {
+            InitializeIMList(cacheFileName);
 
             Refresh(cloudStore, folderId);
 
