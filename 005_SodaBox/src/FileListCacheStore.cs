@@ -444,12 +444,12 @@ namespace SodaBox {
             // Both branches write the same tab-separated line; the log folder exists because the
             // constructor creates it.
             if (File.Exists(_errorLogPath)) {
-                using (StreamWriter cacheWriter = File.AppendText(_errorLogPath)) {
-                    cacheWriter.WriteLine(time + '\t' + errorMessage);
+                using (StreamWriter logWriter = File.AppendText(_errorLogPath)) {
+                    logWriter.WriteLine(time + '\t' + errorMessage);
                 }
             } else {
-                using (StreamWriter cacheWriter = new StreamWriter(_errorLogPath)) {
-                    cacheWriter.WriteLine(time + '\t' + errorMessage);
+                using (StreamWriter logWriter = new StreamWriter(_errorLogPath)) {
+                    logWriter.WriteLine(time + '\t' + errorMessage);
                 }
             }
         }
