@@ -427,7 +427,7 @@ namespace SodaBox
 
                 decryptedStream = new MemoryStream();
 
-                (cipherStream as FileStream).Seek(0, SeekOrigin.Begin);
+                cipherStream.Seek(0, SeekOrigin.Begin);
 
                 bool decryptResult = from.Decrypt(cipherStream, decryptedStream);
 
@@ -443,7 +443,7 @@ namespace SodaBox
                 }
                 if (extractCert)
                 {
-                    (cipherStream as FileStream).Seek(0, SeekOrigin.Begin);
+                    cipherStream.Seek(0, SeekOrigin.Begin);
                     foreach (var cert in from.GetSignerCert(cipherStream).ToArray())
                     {
                         //create son file
