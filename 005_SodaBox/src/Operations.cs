@@ -446,9 +446,9 @@ namespace SodaBox
                     cipherStream.Seek(0, SeekOrigin.Begin);
                     foreach (var cert in from.GetSignerCert(cipherStream).ToArray())
                     {
-                        //create son file
-                        string son = renameFile(outputDir + Path.DirectorySeparatorChar + GetExtractedCertFilename(cert.Subject));
-                        using (FileStream fstream = new FileStream(son, FileMode.Create))
+                        //create the certificate file
+                        string certPath = renameFile(outputDir + Path.DirectorySeparatorChar + GetExtractedCertFilename(cert.Subject));
+                        using (FileStream fstream = new FileStream(certPath, FileMode.Create))
                         {
                             var certByte = cert.GetRawCertData();
                             fstream.Write(certByte, 0, certByte.Length);
